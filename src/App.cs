@@ -1,0 +1,4 @@
+namespace DccExProgrammerWpf;
+public partial class App : System.Windows.Application
+{
+}
