@@ -48,6 +48,20 @@ public partial class MainWindow : Window
         AppendLog("Ready. Connect to your DCC-EX command station to begin.");
     }
 
+    /// <summary>
+    /// Starts from the command station's serial settings, 115200 baud 8N1. StopBits.None is left
+    /// out because SerialPort refuses it.
+    /// </summary>
+    private void LoadSerialOptions()
+    {
+        BaudRateTextBox.Text = "115200";
+        DataBitsTextBox.Text = "8";
+        ParityComboBox.ItemsSource = Enum.GetValues<Parity>();
+        ParityComboBox.SelectedItem = Parity.None;
+        StopBitsComboBox.ItemsSource = new[] { StopBits.One, StopBits.OnePointFive, StopBits.Two };
+        StopBitsComboBox.SelectedItem = StopBits.One;
+    }
+
     private void RefreshPorts()
     {
         // The previous choice is kept if that port still exists. Otherwise the first port is
@@ -559,9 +573,17 @@ public partial class MainWindow : Window
 
     private void ReadCvButton_Click(object sender, RoutedEventArgs e)
     {
-        var cvNumber = ParseRequiredInt(CvTextBox.Text, "CV number", minValue: 1, maxValue: 1024);
-        _pendingCvRead = cvNumber;
-        SendRawCommand($"<R {cvNumber}>", $"read CV {cvNumber}");
+        try
+        {
+            var cvNumber = ParseRequiredInt(CvTextBox.Text, "CV number", minValue: 1, maxValue: 1024);
+            _pendingCvRead = cvNumber;
+            SendRawCommand($"<R {cvNumber}>", $"read CV {cvNumber}");
+        }
+        catch (Exception ex)
+        {
+            AppendLog("CV entry error: " + ex.Message);
+            MessageBox.Show(this, ex.Message, "Invalid CV", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
     }
 
     /// <summary>
@@ -570,17 +592,25 @@ public partial class MainWindow : Window
     /// </summary>
     private void WriteCvButton_Click(object sender, RoutedEventArgs e)
     {
-        var cvNumber = ParseRequiredInt(CvTextBox.Text, "CV number", minValue: 1, maxValue: 1024);
-        var value = ParseRequiredInt(CvValueTextBox.Text, "CV value", minValue: 0, maxValue: 255);
-
-        _pendingCvWriteVerification = new PendingCvWriteVerification(cvNumber, value);
-        SendRawCommand($"<W {cvNumber} {value}>", $"write CV {cvNumber}");
-
-        ScheduleDelayedAction(() =>
+        try
         {
-            AppendLog($"Reading CV {cvNumber} back to verify the write.");
-            SendRawCommand($"<R {cvNumber}>", $"verify CV {cvNumber}");
-        });
+            var cvNumber = ParseRequiredInt(CvTextBox.Text, "CV number", minValue: 1, maxValue: 1024);
+            var value = ParseRequiredInt(CvValueTextBox.Text, "CV value", minValue: 0, maxValue: 255);
+
+            _pendingCvWriteVerification = new PendingCvWriteVerification(cvNumber, value);
+            SendRawCommand($"<W {cvNumber} {value}>", $"write CV {cvNumber}");
+
+            ScheduleDelayedAction(() =>
+            {
+                AppendLog($"Reading CV {cvNumber} back to verify the write.");
+                SendRawCommand($"<R {cvNumber}>", $"verify CV {cvNumber}");
+            });
+        }
+        catch (Exception ex)
+        {
+            AppendLog("CV entry error: " + ex.Message);
+            MessageBox.Show(this, ex.Message, "Invalid CV", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
     }
 
     private void PowerOnButton_Click(object sender, RoutedEventArgs e)
