@@ -150,7 +150,8 @@ public partial class MainWindow : Window
     /// <summary>
     /// The order matters: pending timers and workflows are cleared first so a delayed action cannot
     /// fire against a closed port. The handler is unhooked before Close so no further receive
-    /// events arrive. The UI is always returned to the disconnected state, even if closing throws.
+    /// events arrive. The port is always disposed and released, and the UI returned to the
+    /// disconnected state, even if closing throws.
     /// </summary>
     private void Disconnect()
     {
@@ -163,13 +164,17 @@ public partial class MainWindow : Window
             if (_serialPort is not null)
             {
                 _serialPort.DataReceived -= SerialPort_DataReceived;
-                if (_serialPort.IsOpen)
+                try
                 {
-                    _serialPort.Close();
+                    if (_serialPort.IsOpen)
+                    {
+                        _serialPort.Close();
+                    }
                 }
-
-                _serialPort.Dispose();
-                _serialPort = null;
+                finally
+                {
+                    _serialPort.Dispose();
+                }
             }
         }
         catch (Exception ex)
@@ -178,6 +183,7 @@ public partial class MainWindow : Window
         }
         finally
         {
+            _serialPort = null;
             SetConnectedState(false, "Disconnected");
             AppendLog("Disconnected from command station.");
         }
@@ -186,7 +192,8 @@ public partial class MainWindow : Window
     /// <summary>
     /// This handler runs on a serial port worker thread, not the UI thread. Reading happens here,
     /// but all buffer and UI work is marshalled through the Dispatcher so that _receiveBuffer is
-    /// only ever touched on the UI thread.
+    /// only ever touched on the UI thread. InvokeAsync does not wait for the UI thread, which may
+    /// be inside Close waiting for this handler to return.
     /// </summary>
     private void SerialPort_DataReceived(object sender, SerialDataReceivedEventArgs e)
     {
@@ -203,11 +210,11 @@ public partial class MainWindow : Window
                 return;
             }
 
-            Dispatcher.Invoke(() => HandleIncomingText(incoming), DispatcherPriority.Background);
+            Dispatcher.InvokeAsync(() => HandleIncomingText(incoming), DispatcherPriority.Background);
         }
         catch (Exception ex)
         {
-            Dispatcher.Invoke(() => AppendLog("Receive error: " + ex.Message));
+            Dispatcher.InvokeAsync(() => AppendLog("Receive error: " + ex.Message));
         }
     }
 
@@ -468,14 +475,15 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// In a plain read, the status just reports the value. In verification with a target, it
-    /// compares the value against the target. The workflow is reset either way.
+    /// compares the value and the address mode against the target. The workflow is reset either
+    /// way.
     /// </summary>
     private void FinalizeShortAddressRead(int address)
     {
         var status = _addressWorkflow == AddressWorkflow.VerifyingAddress && _targetAddress is not null
-            ? address == _targetAddress.Value
+            ? address == _targetAddress.Value && _requestedAddressMode == AddressMode.Short
                 ? $"Success: Short address verified as {address}."
-                : $"Warning: Short address read back as {address}, expected {_targetAddress.Value}."
+                : $"Warning: Short address read back as {address}, expected {GetAddressModeDisplayText(_requestedAddressMode)} {_targetAddress.Value}."
             : $"Current decoder address: short address {address}.";
 
         AddressTextBox.Text = address.ToString(CultureInfo.InvariantCulture);
@@ -488,9 +496,9 @@ public partial class MainWindow : Window
     {
         var address = DecodeLongAddress(cv17, cv18);
         var status = _addressWorkflow == AddressWorkflow.VerifyingAddress && _targetAddress is not null
-            ? address == _targetAddress.Value
+            ? address == _targetAddress.Value && _requestedAddressMode == AddressMode.Long
                 ? $"Success: Long address verified as {address}."
-                : $"Warning: Long address read back as {address}, expected {_targetAddress.Value}."
+                : $"Warning: Long address read back as {address}, expected {GetAddressModeDisplayText(_requestedAddressMode)} {_targetAddress.Value}."
             : $"Current decoder address: long address {address}.";
 
         AddressTextBox.Text = address.ToString(CultureInfo.InvariantCulture);
