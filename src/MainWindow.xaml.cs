@@ -935,8 +935,7 @@ public partial class MainWindow : Window
     /// </summary>
     private static int ParseRequiredInt(string? text, string fieldName, int minValue, int? maxValue = null)
     {
-        var value = text;
-        if (!int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var result))
+        if (!int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out var result))
         {
             throw new InvalidOperationException($"{fieldName} must be a number.");
         }
